@@ -22,9 +22,9 @@ namespace Keil
         private const UInt32 CRC32_POLYNOMIAL = 0xEDB88320;
 
         /// <summary>
-        /// Static, so all instances share one table; built once by the first constructor.
+        /// Belongs to the instance; built by its constructor.
         /// </summary>
-        private static UInt32[] _CrcLookupTable;
+        private UInt32[] _CrcLookupTable;
 
         Dictionary<UInt32, Byte> _HexFile = null;
 
@@ -234,8 +234,7 @@ namespace Keil
 
 
         /// <summary>
-        /// Clears the shared static table, so any other live instance fails on its next calculation
-        /// until a new CRC32 is constructed.
+        /// Clears this instance's table; other instances keep working.
         /// </summary>
         public void Dispose()
         {

@@ -92,9 +92,10 @@ namespace Keil
                         }
                         else if (sourceHexVal.RecordType == IntelHexRecordTypes.DataRecord)
                         {
-                            // Only a record whose 16 bytes cover address is rebuilt; every other
-                            // line is copied as read.
-                            if ((address >= sourceHexVal.Address) && (address < (sourceHexVal.Address + 16)))
+                            // Only a record whose 16 bytes cover address + j, the next value byte
+                            // still to be written, is rebuilt while j < 4; every other line is
+                            // copied as read.
+                            if ((j < 4) && ((address + j) >= sourceHexVal.Address) && ((address + j) < (sourceHexVal.Address + 16)))
                             {
                                 // The rebuilt record always declares 16 bytes (":10"), keeps the
                                 // low 16 address bits and type 00.
