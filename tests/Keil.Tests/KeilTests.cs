@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -106,10 +105,10 @@ namespace Keil.Tests
             Assert.Equal("", RunProgram(image, settings));
 
             string[] lines = File.ReadAllLines(image);
-            Byte[] fill = Enumerable.Repeat((Byte)0xA5, 16).ToArray();
-            UInt32 first = ExpectedCrc(Bytes(0x00, 32), fill, Bytes(0x30, 12));
-            UInt32 second = ExpectedCrc(Bytes(0x00, 32), fill, Bytes(0x30, 12), BitConverter.GetBytes(first), Bytes(0x40, 12));
-            Assert.Equal(Bytes(0x30, 12).Concat(BitConverter.GetBytes(first)), RecordData(lines[3]));
+            Byte[] firstCovered = Bytes(0x00, 32).Concat(Enumerable.Repeat((Byte)0xA5, 16)).Concat(Bytes(0x30, 12)).ToArray();
+            Byte[] first = BitConverter.GetBytes(ExpectedCrc(firstCovered));
+            UInt32 second = ExpectedCrc(firstCovered, first, Bytes(0x40, 12));
+            Assert.Equal(Bytes(0x30, 12).Concat(first), RecordData(lines[3]));
             Assert.Equal(Bytes(0x40, 12).Concat(BitConverter.GetBytes(second)), RecordData(lines[4]));
             Assert.Equal(ImageLines.Where((line, i) => i != 3 && i != 4), lines.Where((line, i) => i != 3 && i != 4));
         }
