@@ -189,7 +189,10 @@ namespace Keil
                                     }
                                 }
                                 if (ignoreByte)
+                                {
+                                    tByte++;
                                     continue;
+                                }
                                 crc = (crc >> 8) ^ _CrcLookupTable[(crc ^ b) & 0xFF];
                                 tByte++;
                             }

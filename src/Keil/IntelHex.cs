@@ -92,15 +92,15 @@ namespace Keil
                         }
                         else if (sourceHexVal.RecordType == IntelHexRecordTypes.DataRecord)
                         {
-                            // Only a record whose 16 bytes cover address + j, the next value byte
+                            // Only a record whose data bytes cover address + j, the next value byte
                             // still to be written, is rebuilt while j < 4; every other line is
                             // copied as read.
-                            if ((j < 4) && ((address + j) >= sourceHexVal.Address) && ((address + j) < (sourceHexVal.Address + 16)))
+                            if ((j < 4) && ((address + j) >= sourceHexVal.Address) && ((address + j) < (sourceHexVal.Address + sourceHexVal.ByteCount)))
                             {
-                                // The rebuilt record always declares 16 bytes (":10"), keeps the
-                                // low 16 address bits and type 00.
-                                tempString = ":10" + sourceHexVal.Address.ToString("X8").Substring(4, 4) + "00";
-                                for (uint k = sourceHexVal.Address; k < (sourceHexVal.Address + 16); k++)
+                                // The rebuilt record keeps its byte count, the low 16 address bits
+                                // and type 00.
+                                tempString = ":" + sourceHexVal.ByteCount.ToString("X2") + sourceHexVal.Address.ToString("X8").Substring(4, 4) + "00";
+                                for (uint k = sourceHexVal.Address; k < (sourceHexVal.Address + sourceHexVal.ByteCount); k++)
                                 {
                                     if ((k == (address + j)) && (j < 4))
                                     {

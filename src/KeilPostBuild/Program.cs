@@ -50,9 +50,11 @@ namespace KeilPostBuild
             }
             else
                 msgString = "Invalid length of arguments";
-            // Output is shown only on failure; a successful run prints nothing and exits at once.
+            // Output is shown only on failure, which also exits with code 1; a successful run prints
+            // nothing and exits at once with code 0.
             if (error)
             {
+                Environment.ExitCode = 1;
                 Console.WriteLine("--- ZallaTec Post Build CRC ---");
                 Console.WriteLine(msgString);
                 // Blocks on standard input so the message stays visible until a key press or input

@@ -49,7 +49,7 @@ namespace Keil.Tests
             return path;
         }
 
-        private static string RunProgram(params string[] args)
+        private static string RunProgram(int exitCode, params string[] args)
         {
             ProcessStartInfo start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             {
@@ -64,6 +64,7 @@ namespace Keil.Tests
                 program.StandardInput.Close();
                 string output = program.StandardOutput.ReadToEnd();
                 Assert.True(program.WaitForExit(60000));
+                Assert.Equal(exitCode, program.ExitCode);
                 return output;
             }
         }
@@ -102,7 +103,7 @@ namespace Keil.Tests
             string settings = Path.Combine(_Folder, "settings.xml");
             File.WriteAllLines(settings, SettingsRows);
 
-            Assert.Equal("", RunProgram(image, settings));
+            Assert.Equal("", RunProgram(0, image, settings));
 
             string[] lines = File.ReadAllLines(image);
             Byte[] firstCovered = Bytes(0x00, 32).Concat(Enumerable.Repeat((Byte)0xA5, 16)).Concat(Bytes(0x30, 12)).ToArray();
@@ -118,20 +119,22 @@ namespace Keil.Tests
         {
             string image = Image(ImageLines);
 
-            Assert.Contains("Settings XML file not found", RunProgram(image, Path.Combine(_Folder, "missing.xml")));
+            Assert.Contains("Settings XML file not found", RunProgram(1, image, Path.Combine(_Folder, "missing.xml")));
             Assert.Equal(ImageLines, File.ReadAllLines(image));
         }
 
         [Fact]
         public void WriteToHexContinuesValueInNextRecord()
         {
-            string image = Image(":020000040800F2", Record(0x0020, Bytes(0x20, 16)), Record(0x0030, Bytes(0x30, 16)), ":00000001FF");
+            // An 8-byte record, then a 32-byte one: each keeps its length and all its bytes.
+            string image = Image(":020000040800F2", Record(0x0020, Bytes(0x20, 8)), Record(0x0028, Bytes(0x28, 32)), ":00000001FF");
 
-            IntelHex.WriteToHex(image, 0x0800002E, 0x44332211);
+            IntelHex.WriteToHex(image, 0x08000026, 0x44332211);
+            IntelHex.WriteToHex(image, 0x0800003C, 0xDDCCBBAA);
 
             string[] lines = File.ReadAllLines(image);
-            Assert.Equal(Bytes(0x20, 14).Concat(new Byte[] { 0x11, 0x22 }), RecordData(lines[1]));
-            Assert.Equal(new Byte[] { 0x33, 0x44 }.Concat(Bytes(0x32, 14)), RecordData(lines[2]));
+            Assert.Equal(Bytes(0x20, 6).Concat(new Byte[] { 0x11, 0x22 }), RecordData(lines[1]));
+            Assert.Equal(new Byte[] { 0x33, 0x44 }.Concat(Bytes(0x2A, 18)).Concat(new Byte[] { 0xAA, 0xBB, 0xCC, 0xDD }).Concat(Bytes(0x40, 8)), RecordData(lines[2]));
         }
 
         [Fact]
