@@ -42,7 +42,6 @@ namespace Keil
             /* Set up the table, 8 bits at a time.  1 Kbyte total. */
             if (_CrcLookupTable == null)
             {
-                j = 0;
                 _CrcLookupTable = new UInt32[256];
                 for (UInt32 n = 0; n <= 255; n++)
                 {
@@ -218,10 +217,9 @@ namespace Keil
             return (~crc);  // same as crc ^ 0xFFFFFFFF
         }
 
-        /* Return the CRC of the bytes buf[0..len-1]. */
+        /* Return the CRC of the bytes in message. */
         public UInt32 Calculate(Byte[] message)
         {
-            int len = 0;
             UInt32 crc = UInt32.MaxValue;
             if (message != null)
             {
