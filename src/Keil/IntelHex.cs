@@ -31,7 +31,6 @@ namespace Keil
             string tempString;
             if(intelHexString.StartsWith(":"))
             {
-                tempString = "";
                 tempString = intelHexString.Substring(1, 2);
                 targetHexVal.ByteCount = Byte.Parse(tempString, System.Globalization.NumberStyles.AllowHexSpecifier);
                 tempString = intelHexString.Substring(3, 4);
@@ -93,16 +92,16 @@ namespace Keil
                         else if (sourceHexVal.RecordType == IntelHexRecordTypes.DataRecord)
                         {
                             // Only a record whose data bytes cover address + j, the next value byte
-                            // still to be written, is rebuilt while j < 4; every other line is
-                            // copied as read.
-                            if ((j < 4) && ((address + j) >= sourceHexVal.Address) && ((address + j) < (sourceHexVal.Address + sourceHexVal.ByteCount)))
+                            // still to be written, is rebuilt while j < valueBytes.Length; every other
+                            // line is copied as read.
+                            if ((j < valueBytes.Length) && ((address + j) >= sourceHexVal.Address) && ((address + j) < (sourceHexVal.Address + sourceHexVal.ByteCount)))
                             {
                                 // The rebuilt record keeps its byte count, the low 16 address bits
                                 // and type 00.
                                 tempString = ":" + sourceHexVal.ByteCount.ToString("X2") + sourceHexVal.Address.ToString("X8").Substring(4, 4) + "00";
                                 for (uint k = sourceHexVal.Address; k < (sourceHexVal.Address + sourceHexVal.ByteCount); k++)
                                 {
-                                    if ((k == (address + j)) && (j < 4))
+                                    if ((k == (address + j)) && (j < valueBytes.Length))
                                     {
                                         tempString += valueBytes[j].ToString("X2");
                                         j++;
@@ -118,7 +117,7 @@ namespace Keil
                                 ConvertToHex(tempString + "00", 0, sourceHexVal);
                                 // Address contributes its high and low bytes separately, as the
                                 // record checksum is a byte sum over every field.
-                                uint checksum = (uint)sourceHexVal.ByteCount + (sourceHexVal.Address >> 8) + (sourceHexVal.Address & 0xFF) + (byte)sourceHexVal.RecordType;
+                                uint checksum = sourceHexVal.ByteCount + (sourceHexVal.Address >> 8) + (sourceHexVal.Address & 0xFF) + (byte)sourceHexVal.RecordType;
                                 foreach (Byte b in sourceHexVal.Data)
                                     checksum += b;
                                 // Two's complement of the low byte of the sum, so all record bytes
