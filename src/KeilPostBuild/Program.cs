@@ -61,7 +61,7 @@ namespace KeilPostBuild
                 // arrives.
                 Stream inputStream = Console.OpenStandardInput();
                 byte[] bytes = new byte[100];
-                inputStream.Read(bytes, 0, 100); // Wait for user input
+                inputStream.Read(bytes, 0, bytes.Length); // Wait for user input
             }
         }
     }
